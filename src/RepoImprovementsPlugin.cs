@@ -77,8 +77,8 @@ namespace RepoImprovements
                     float timer = (float)AccessTools.Field(typeof(EnemyParent), "DespawnedTimer").GetValue(__instance);
                     // Each frame the despawn timer is pushed back to 999 whenever it drops below
                     // 900, so a despawned enemy never counts down to a natural respawn. The 900
-                    // threshold keeps the 0.1 value written above from being overwritten.
-                    if (timer < 900f)
+                    // threshold holds it; one at or below the 0.1 written above is left to run out.
+                    if (timer < 900f && timer > 0.1f)
                     {
                         AccessTools.Field(typeof(EnemyParent), "DespawnedTimer").SetValue(__instance, 999f);
                     }
