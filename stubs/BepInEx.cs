@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version) { }

@@ -15,11 +15,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => live.OfType<T>().ToArray();
 
-        public static void Destroy(Object obj)
-        {
-            live.Remove(obj);
-            if (obj is GameObject gameObject) gameObject.components.ForEach(c => live.Remove(c));
-        }
+        public static void Destroy(GameObject gameObject) => gameObject.components.ForEach(c => live.Remove(c));
     }
 
     public enum FindObjectsSortMode { None }
