@@ -308,11 +308,11 @@ namespace RepoImprovements
             // with 3 players gives 100 + 75·2 = 250.
             cost += (cost * playerIncreaseRate) * (float)(playerCount - 1);
             Traverse traverse = Traverse.Create(__instance);
-            float upgradeIncreseRate = traverse.Field("upgradeValueIncrease").GetValue<float>();
+            float upgradeIncreaseRate = traverse.Field("upgradeValueIncrease").GetValue<float>();
             int upgradeCount = StatsManager.instance.GetItemsUpgradesPurchased(item.name);
             // The purchase-count increase multiplies the price already scaled by player count. For
             // example, 250 with a rate of 0.5 and 2 prior purchases gives 250 + 125·2 = 500.
-            cost += (cost * upgradeIncreseRate) * (float)upgradeCount;
+            cost += (cost * upgradeIncreaseRate) * (float)upgradeCount;
             __result = Mathf.Ceil(cost);
             // Returning false skips the game's own pricing, so this result is the only one used.
             return false;
