@@ -156,9 +156,8 @@ namespace RepoImprovements
                 traverse.Field("healthCurrent").SetValue(current);
             }
             int finalHp = traverse.Field("healthCurrent").GetValue<int>();
-            int maxHp = __instance.health;
             if (traverse.Field("dead").GetValue<bool>() || finalHp <= 0) return;
-            float ratio = (float)finalHp / (float)maxHp;
+            float ratio = (float)finalHp / __instance.health;
             // At 36% or less, for example 36 of 100 health, the hurt flash is forced on. The
             // Update patch pulses from 30% on.
             if (ratio <= 0.36f)
@@ -176,10 +175,9 @@ namespace RepoImprovements
         private static void Postfix(EnemyHealth __instance)
         {
             Traverse traverse = Traverse.Create(__instance);
-            PhotonView view = __instance.GetComponent<PhotonView>();
             int healthCurrent = traverse.Field("healthCurrent").GetValue<int>();
             if (traverse.Field("dead").GetValue<bool>() || healthCurrent <= 0) return;
-            float healthRatio = (float)healthCurrent / (float)__instance.health;
+            float healthRatio = (float)healthCurrent / __instance.health;
             if (healthRatio <= 0.30f)
             {
                 // Photon's shared clock keeps every client's pulse in phase. Taking the modulo
@@ -306,13 +304,13 @@ namespace RepoImprovements
             int playerCount = GameDirector.instance.PlayerList.Count;
             // Each player beyond the first adds 75% of the base price. For example, a base of 100
             // with 3 players gives 100 + 75·2 = 250.
-            cost += (cost * playerIncreaseRate) * (float)(playerCount - 1);
+            cost += (cost * playerIncreaseRate) * (playerCount - 1);
             Traverse traverse = Traverse.Create(__instance);
             float upgradeIncreaseRate = traverse.Field("upgradeValueIncrease").GetValue<float>();
             int upgradeCount = StatsManager.instance.GetItemsUpgradesPurchased(item.name);
             // The purchase-count increase multiplies the price already scaled by player count. For
             // example, 250 with a rate of 0.5 and 2 prior purchases gives 250 + 125·2 = 500.
-            cost += (cost * upgradeIncreaseRate) * (float)upgradeCount;
+            cost += (cost * upgradeIncreaseRate) * upgradeCount;
             __result = Mathf.Ceil(cost);
             // Returning false skips the game's own pricing, so this result is the only one used.
             return false;
